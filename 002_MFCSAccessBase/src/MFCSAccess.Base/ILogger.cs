@@ -6,7 +6,7 @@ namespace MFCSAccess.Base
     public enum LogOptions
     {
         None  = 0,
-        Force = 1
+        ForceToStdOut = 1
     }
 
     public enum LogLevel
@@ -15,7 +15,8 @@ namespace MFCSAccess.Base
         Error,
         Warning,
         Information,
-        Debug
+        Debug,
+        Trace
     }
 
     public interface ILogger

@@ -74,17 +74,17 @@ namespace MFCSAccess.Adapter
                 // log time elapsed
                 logger.LogMessage("ProcessUnitNode.ProcessUnitNode",
                     String.Format("Node '{0}' initialized with {1} tags, elapsed time {2} ms",
-                    ProcessUnitName, GetNumTags(), ElapsedTimeHelper.TicksToMilliseconds(sw.ElapsedTicks)), LogLevel.DEBUG);
+                    ProcessUnitName, GetNumTags(), ElapsedTimeHelper.TicksToMilliseconds(sw.ElapsedTicks)), LogLevel.Debug);
             }
             catch (OdbcException e)
             {
                 logger.LogMessage("ProcessUnitNode.ProcessUnitNode", "Failed to enumerate tags for node '" + ProcessUnitName + "'\n"
-                    + Utils.ExpandInnerExceptions(e), LogLevel.ERROR);
+                    + Utils.ExpandInnerExceptions(e), LogLevel.Error);
             }
             catch (Exception e)
             {
                 logger.LogMessage("ProcessUnitNode.ProcessUnitNode", "Initialization of node '" + ProcessUnitName + "' failed\n"
-                    + Utils.ExpandInnerExceptions(e), LogLevel.ERROR);
+                    + Utils.ExpandInnerExceptions(e), LogLevel.Error);
             }
         }
 
@@ -125,14 +125,14 @@ namespace MFCSAccess.Adapter
 
                 // log time elapsed
                 logger.LogMessage("ProcessUnitNode.GetActiveBatches",
-                    String.Format("Get active batches complete, elapsed time {0} ms", ElapsedTimeHelper.TicksToMilliseconds(sw.ElapsedTicks)), LogLevel.TRACE);
+                    String.Format("Get active batches complete, elapsed time {0} ms", ElapsedTimeHelper.TicksToMilliseconds(sw.ElapsedTicks)), LogLevel.Trace);
 
                 return batches.ToArray();
             }
             catch (Exception e)
             {
                 logger.LogMessage("ProcessUnitNode.GetActiveBatches", "Get active batches failed\n"
-                    + Utils.ExpandInnerExceptions(e), LogLevel.ERROR);
+                    + Utils.ExpandInnerExceptions(e), LogLevel.Error);
                 return new BatchInfo[0];
             }
         }
@@ -171,13 +171,13 @@ namespace MFCSAccess.Adapter
                 double time = ElapsedTimeHelper.TicksToMilliseconds(sw.ElapsedTicks);
                 // log time elapsed
                 logger.LogMessage("ProcessUnitNode.GetBatchInfo",
-                    String.Format("Get batch info complete, elapsed time {0} ms", time), LogLevel.TRACE);
+                    String.Format("Get batch info complete, elapsed time {0} ms", time), LogLevel.Trace);
 
             }
             catch (Exception e)
             {
                 logger.LogMessage("ProcessUnitNode.GetBatchInfo", "Get batch info failed\n"
-                    + Utils.ExpandInnerExceptions(e), LogLevel.ERROR);
+                    + Utils.ExpandInnerExceptions(e), LogLevel.Error);
             }
 
             return info;
@@ -270,12 +270,12 @@ namespace MFCSAccess.Adapter
                     }
                     sw.Stop();
                     logger.LogMessage("BatchIdentifierTagIO.ReadCurrentData",
-                        String.Format("Read current data complete, elapsed time {0} ms", ElapsedTimeHelper.TicksToMilliseconds(sw.ElapsedTicks)), LogLevel.TRACE);
+                        String.Format("Read current data complete, elapsed time {0} ms", ElapsedTimeHelper.TicksToMilliseconds(sw.ElapsedTicks)), LogLevel.Trace);
                 }
                 catch (Exception e)
                 {
                     logger.LogMessage("BatchIdentifierTagIO.ReadCurrentData", "Read current data failed\n"
-                        + Utils.ExpandInnerExceptions(e), LogLevel.ERROR);
+                        + Utils.ExpandInnerExceptions(e), LogLevel.Error);
                 }
             }
 
@@ -346,12 +346,12 @@ namespace MFCSAccess.Adapter
                     }
                     sw.Stop();
                     logger.LogMessage("BatchIdentifierTagIO.ReadHistoricalData",
-                        String.Format("Read historical data complete, elapsed time {0} ms", ElapsedTimeHelper.TicksToMilliseconds(sw.ElapsedTicks)), LogLevel.TRACE);
+                        String.Format("Read historical data complete, elapsed time {0} ms", ElapsedTimeHelper.TicksToMilliseconds(sw.ElapsedTicks)), LogLevel.Trace);
                 }
                 catch (Exception e)
                 {
                     logger.LogMessage("BatchIdentifierTagIO.ReadHistoricalData", "Read historical data failed\n"
-                        + Utils.ExpandInnerExceptions(e), LogLevel.ERROR);
+                        + Utils.ExpandInnerExceptions(e), LogLevel.Error);
                 }
             }
 
@@ -448,12 +448,12 @@ namespace MFCSAccess.Adapter
 
                     sw.Stop();
                     logger.LogMessage("TagIO.ReadCurrentData",
-                        String.Format("Read current data complete, elapsed time {0} ms", ElapsedTimeHelper.TicksToMilliseconds(sw.ElapsedTicks)), LogLevel.TRACE);
+                        String.Format("Read current data complete, elapsed time {0} ms", ElapsedTimeHelper.TicksToMilliseconds(sw.ElapsedTicks)), LogLevel.Trace);
                 }
                 catch (Exception e)
                 {
                     logger.LogMessage("TagIO.ReadCurrentData", "Read current data failed\n"
-                        + Utils.ExpandInnerExceptions(e), LogLevel.ERROR);
+                        + Utils.ExpandInnerExceptions(e), LogLevel.Error);
                 }
             }
 
@@ -596,19 +596,19 @@ namespace MFCSAccess.Adapter
                             catch (Exception e)
                             {
                                 logger.LogMessage("TagIO.ReadHistoricalData", "Read historical data failed for batch " + batchDbDirectory + batchDbName + "\n"
-                                    + Utils.ExpandInnerExceptions(e), LogLevel.ERROR);
+                                    + Utils.ExpandInnerExceptions(e), LogLevel.Error);
                             }
                         }
                     }
 
                     sw.Stop();
                     logger.LogMessage("TagIO.ReadHistoricalData",
-                        String.Format("Read historical data complete, elapsed time {0} ms", ElapsedTimeHelper.TicksToMilliseconds(sw.ElapsedTicks)), LogLevel.TRACE);
+                        String.Format("Read historical data complete, elapsed time {0} ms", ElapsedTimeHelper.TicksToMilliseconds(sw.ElapsedTicks)), LogLevel.Trace);
                 }
                 catch (Exception e)
                 {
                     logger.LogMessage("TagIO.ReadHistoricalData", "Read historical data failed\n"
-                        + Utils.ExpandInnerExceptions(e), LogLevel.ERROR);
+                        + Utils.ExpandInnerExceptions(e), LogLevel.Error);
                 }
             }
 
@@ -676,7 +676,7 @@ namespace MFCSAccess.Adapter
             }
             catch (OdbcException e)
             {
-                logger.LogMessage("ProcessUnitNode.OpenConnectionTo", "Failed to open connection to: '" + dbq + "' using driver '" + driver + "'\n" + Utils.ExpandInnerExceptions(e), LogLevel.ERROR);
+                logger.LogMessage("ProcessUnitNode.OpenConnectionTo", "Failed to open connection to: '" + dbq + "' using driver '" + driver + "'\n" + Utils.ExpandInnerExceptions(e), LogLevel.Error);
                 throw;
             }
 
