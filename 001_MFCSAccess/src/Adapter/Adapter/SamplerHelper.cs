@@ -13,7 +13,8 @@ namespace MFCSAccess.Adapter
             int sourceIndex = sourceData.Rows.Count - 1;
             long sourceTime = sourceData.Rows[sourceIndex].Field<long>("time");
 
-            for (DateTime t = dataEnd; t >= dataBegin; t -= interval)
+            // start at the last sample time (begin + k * interval) at or before dataEnd
+            for (DateTime t = dataEnd - TimeSpan.FromTicks((dataEnd - begin).Ticks % interval.Ticks); t >= dataBegin; t -= interval)
             {
                 long unixTargetTime = Utils.ManagedTimeToUnixTime(t);
 
