@@ -6,11 +6,8 @@ set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 sudo=$([ "$(id -u)" = 0 ] || echo sudo)
 
-packages="unixodbc unixodbc-dev libsqliteodbc libsqlite3-dev sqlite3 gcc"
-if ! dpkg -s $packages >/dev/null 2>&1; then
-    $sudo apt-get update -qq
-    DEBIAN_FRONTEND=noninteractive $sudo apt-get install -y -qq $packages >/dev/null
-fi
+$sudo apt-get update -qq
+DEBIAN_FRONTEND=noninteractive $sudo apt-get install -y -qq unixodbc unixodbc-dev libsqliteodbc libsqlite3-dev sqlite3 gcc >/dev/null
 
 sqliteodbc=$(dirname "$(dpkg -L libsqliteodbc | grep '/libsqlite3odbc\.so$')")
 library=/usr/local/lib/libmfcsaccessodbc.so
