@@ -34,7 +34,7 @@ using (IConnection connection = new Connection(name))
 
         object[][] history = Enumerable.Range(0, samples).Select(_ => new object[tags.Length]).ToArray();
         connection.ReadHistoricalData(tags, history, begin, interval);
-        Console.WriteLine("  time                 " + string.Join("  ", tags.Select(tag => tag.GetName())));
+        Console.WriteLine("  time                  " + string.Join("  ", tags.Select(tag => tag.GetName())));
         for (int k = 0; k < samples; k++)
         {
             DateTime time = begin + TimeSpan.FromTicks(interval.Ticks * k);
