@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using MFCSAccess.Adapter;
 using MFCSAccess.Base;
 using Xunit;
@@ -34,6 +36,26 @@ namespace MFCSAccess.Tests
             Assert.Null(Configuration.LoadOrCreate(db.Name + "Missing").DatabasePath);
             Assert.Equal("Default", new Configuration(null).Name);
             Assert.Equal("Default", Configuration.LoadOrCreate("").Name);
+        }
+
+        [Fact]
+        public void SimplerAES_EncryptsWithTheKeyBesideTheConfigurationAndStillReadsTheFormerZeroKeyForm()
+        {
+            Type type = typeof(Connection).Assembly.GetType("MFCSAccess.Adapter.SimplerAES");
+            object aes = Activator.CreateInstance(type, true);
+            Func<string, string, string> call = (method, text) => (string)type.GetMethod(method, new[] { typeof(string) }).Invoke(aes, new object[] { text });
+            string former;
+            using (var zero = Aes.Create())
+            {
+                byte[] plain = Encoding.UTF8.GetBytes("Pwd ä");
+                former = Convert.ToBase64String(zero.CreateEncryptor(new byte[32], new byte[16]).TransformFinalBlock(plain, 0, plain.Length));
+            }
+
+            string encrypted = call("Encrypt", "Pwd ä");
+            Assert.NotEqual(former, encrypted);
+            Assert.NotEqual(encrypted, call("Encrypt", "Pwd ä"));
+            Assert.Equal("Pwd ä", call("Decrypt", encrypted));
+            Assert.Equal("Pwd ä", call("Decrypt", former));
         }
 
         [Fact]
