@@ -19,12 +19,12 @@ namespace MFCSAccess.Adapter
             logger = CreateLogger(Configuration);
 
             string databaseFolderPath = Configuration.DatabasePath;
-            string path1 = databaseFolderPath + @"\MFCSCONF.mdb";
-            string path2 = databaseFolderPath + @"\MFCSwin.mdw";
+            string configurationDbPath = databaseFolderPath + @"\MFCSCONF.mdb";
+            string systemDbPath = databaseFolderPath + @"\MFCSwin.mdw";
             string userName = Configuration.UserName;
             string password = Configuration.Password;
             string driver = Configuration.Driver;
-            string connectionString = "Driver={" + driver + "};DBQ=" + path1 + ";SystemDB=" + path2
+            string connectionString = "Driver={" + driver + "};DBQ=" + configurationDbPath + ";SystemDB=" + systemDbPath
                 + ";Uid=" + userName + ";Pwd=" + password;
 
             logger.LogMessage("Connection.Connection", string.Format("Configuration loaded\n{0}",
@@ -32,7 +32,7 @@ namespace MFCSAccess.Adapter
             try
             {
                 var connectionStopwatch = Stopwatch.StartNew();
-                logger.LogMessage("Connection.Connection", $"Connecting to '{path1}'", LogLevel.Debug);
+                logger.LogMessage("Connection.Connection", $"Connecting to '{configurationDbPath}'", LogLevel.Debug);
                 DbConnection = new OdbcConnection(connectionString);
                 DbConnection.Open();
                 logger.LogMessage("Connection.Connection", "Connection established", LogLevel.Information);
@@ -73,7 +73,7 @@ namespace MFCSAccess.Adapter
             }
             catch (OdbcException e)
             {
-                logger.LogMessage("Connection.Connection", $"Connection to '{path1}' failed\n" + Utils.ExpandInnerExceptions(e), LogLevel.Critical, LogOptions.ForceToStdOut);
+                logger.LogMessage("Connection.Connection", $"Connection to '{configurationDbPath}' failed\n" + Utils.ExpandInnerExceptions(e), LogLevel.Critical, LogOptions.ForceToStdOut);
                 throw;
             }
             catch (FileNotFoundException e)
