@@ -47,9 +47,9 @@ namespace MFCSAccess.Adapter
         {
             using (var stream = new MemoryStream())
             {
-                using (var stream2 = new CryptoStream(stream, transform, CryptoStreamMode.Write))
+                using (var cryptoStream = new CryptoStream(stream, transform, CryptoStreamMode.Write))
                 {
-                    stream2.Write(buffer, 0, buffer.Length);
+                    cryptoStream.Write(buffer, 0, buffer.Length);
                 }
                 return stream.ToArray();
             }
