@@ -13,9 +13,8 @@ namespace MFCSAccess.Adapter
             }
 
             // if the value looks like plus or minus infinity we set it to null
-            if (value.GetType().Name == "Double")
+            if (value is double d)
             {
-                Double d = (Double)value;
                 if (Double.IsInfinity(d) || Double.MaxValue == d || Double.MinValue == d)
                 {
                     return null;
