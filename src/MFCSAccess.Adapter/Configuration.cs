@@ -19,7 +19,7 @@ namespace MFCSAccess.Adapter
         // Write the configuration to file
         public void Save()
         {
-            ValidateFilterNodeConfigurations();
+            ValidateConfiguration();
 
             XmlSerializer serializer = new XmlSerializer(typeof(Configuration));
             using (var stream = new System.IO.FileStream(GetConfigurationFilePath(Name),
@@ -143,7 +143,7 @@ namespace MFCSAccess.Adapter
             return stringBuilder.ToString();
         }
 
-        private void ValidateFilterNodeConfigurations()
+        private void ValidateConfiguration()
         {
             List<string> errors = new List<string>();
 
