@@ -168,10 +168,9 @@ namespace MFCSAccess.Adapter
                 }
 
                 sw.Stop();
-                double time = ElapsedTimeHelper.TicksToMilliseconds(sw.ElapsedTicks);
                 // log time elapsed
                 logger.LogMessage("ProcessUnitNode.GetBatchInfo",
-                    String.Format("Get batch info complete, elapsed time {0} ms", time), LogLevel.Trace);
+                    String.Format("Get batch info complete, elapsed time {0} ms", ElapsedTimeHelper.TicksToMilliseconds(sw.ElapsedTicks)), LogLevel.Trace);
 
             }
             catch (Exception e)
@@ -422,7 +421,7 @@ namespace MFCSAccess.Adapter
                         using (OdbcConnection processConn = node.OpenRunningBatchDb(batchId))
                         using (OdbcCommand processComm = processConn.CreateCommand())
                         {
-                            string tagList = String.Join(",", tags.Select(tag => { return "?"; }));
+                            string tagList = String.Join(",", tags.Select(tag => "?"));
 
                             processComm.CommandText = "SELECT PDatAVarTag, LAST(PDatValue) FROM ProcessData WHERE PDatAVarTag IN (" + tagList + ") AND " + variablePropertyEqualsValue + " GROUP by PDatAVarTag";
                             foreach (KeyValuePair<ITag, int> tag in tags)
@@ -518,7 +517,7 @@ namespace MFCSAccess.Adapter
                                     batchTable.Columns.Add("time", typeof(long));
                                     batchTable.Columns.Add("value", typeof(object));
 
-                                    string tagList = String.Join(",", tags.Select(tag => { return "?"; }));
+                                    string tagList = String.Join(",", tags.Select(tag => "?"));
                                     batchComm.CommandText = "SELECT PDatAVarTag, LAST(PDatValue) FROM ProcessData WHERE PDatAVarTag IN (" + tagList + ") "
                                         + String.Format("AND PDatTimeGMT <= {0} ", batchBegin)
                                         + "AND " + variablePropertyEqualsValue
